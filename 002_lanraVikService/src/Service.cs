@@ -6,6 +6,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.Threading;
+using System.Xml;
 using lanraVik.Api;
 
 namespace lanraVik.Service
@@ -286,15 +287,24 @@ namespace lanraVik.Service
             {
                 using (StreamWriter wtr = new StreamWriter(inputStream))
                 {
-                    wtr.Write(request.dataXML);
+                    //The data is text already: saved through a TextWriter, its declaration names the encoding that is written.
+                    XmlDocument dataDocument = new XmlDocument();
+                    dataDocument.PreserveWhitespace = true;
+                    dataDocument.LoadXml(request.dataXML);
+                    dataDocument.Save(wtr);
                     wtr.Flush();
 
                     inputStream.Capacity = Convert.ToInt32(inputStream.Length);
                     inputStream.Seek(0, SeekOrigin.Begin);
 
-                    DocBuilder docBuilder = GetDocBuilder(request.Template);
+                    bool disableCache;
+                    DocBuilder docBuilder = GetDocBuilder(request.Template, out disableCache);
 
-                    docBuilder.Build(inputStream, request.dataXMLNamespacePrefix, request.dataXMLNamespaceURI, outputStream, renderCulture, request.Validation == BuildValidation.Enabled);
+                    //A builder that is not cached serves this request alone.
+                    using (disableCache ? docBuilder : null)
+                    {
+                        docBuilder.Build(inputStream, request.dataXMLNamespacePrefix, request.dataXMLNamespaceURI, outputStream, renderCulture, request.Validation == BuildValidation.Enabled);
+                    }
 
                 }
 
@@ -308,11 +318,17 @@ namespace lanraVik.Service
         static Dictionary<string, DocBuilder> _docBuilderCache = new Dictionary<string, DocBuilder>();
         static object _docBuilderCacheLock = new object();
 
-        private DocBuilder GetDocBuilder(string templateName)
+        private DocBuilder GetDocBuilder(string templateName, out bool disableCache)
         {
             DocBuilder docBuilder = null;
+            disableCache = false;
 
-            if (!_docBuilderCache.TryGetValue(templateName, out docBuilder) || docBuilder == null)
+            lock (_docBuilderCacheLock)
+            {
+                _docBuilderCache.TryGetValue(templateName, out docBuilder);
+            }
+
+            if (docBuilder == null)
             {
                 string templateFolder = System.IO.Path.GetFullPath(System.IO.Path.Combine(((AppDomainSetup)(AppDomain.CurrentDomain.SetupInformation)).ApplicationBase, "Templates"));
 
@@ -332,7 +348,6 @@ namespace lanraVik.Service
 
                 //Cache the DocBuilder instance per template name unless caching is disabled in the configuration.
 
-                bool disableCache = false;
                 bool.TryParse(System.Configuration.ConfigurationManager.AppSettings[APPSETTING_TEMPLATECACHEDISABLED], out disableCache);
 
                 if (!disableCache)

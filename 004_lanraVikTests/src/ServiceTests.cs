@@ -68,6 +68,9 @@ namespace lanraVik.Tests
 
             Assert.Contains(">Jeanne Martin<", document);
             Assert.Contains(">Paul Durand<", document);
+
+            document = Build("Letter.docx", "<?xml version='1.0' encoding='utf-16'?>" + Data("urn:other", "<sender>Jürgen Müller</sender>"), "urn:other", BuildValidation.Enabled, "en-GB");
+            Assert.Contains(">Jürgen Müller<", document);
         }
 
         [Fact]
