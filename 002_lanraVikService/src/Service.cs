@@ -330,7 +330,7 @@ namespace lanraVik.Service
 
             if (docBuilder == null)
             {
-                string templateFolder = System.IO.Path.GetFullPath(System.IO.Path.Combine(((AppDomainSetup)(AppDomain.CurrentDomain.SetupInformation)).ApplicationBase, "Templates"));
+                string templateFolder = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Templates"));
 
                 string fullTemplatePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(templateFolder, templateName));
 
