@@ -15,13 +15,13 @@ namespace lanraVik.Service
     [DataContract(Name = "BuildValidation", Namespace = "urn:lanraVik")]
 
     public enum BuildValidation {
-        //
-        // Summary:
-        //     No validation performed when executing the template
+        /// <summary>
+        /// No validation performed when executing the template
+        /// </summary>
         [EnumMember] Disabled,
-        //
-        // Summary:
-        //     Conformation validation performed before executing the template
+        /// <summary>
+        /// Conformation validation performed before executing the template
+        /// </summary>
         [EnumMember] Enabled
     }
 
